@@ -118,7 +118,7 @@ namespace RenreTra {
                 Updater updater = new Updater(root, Updater.ReadPublicKey());
                 // The percent is clamped because ProgressBar.Value throws outside its default 0 to
                 // 100 range.
-                Progress<Tuple<string, int>> updates = new Progress<Tuple<string, int>>(item => { status.Text = item.Item1; progress.Value = Math.Max(0, Math.Min(100, item.Item2)); });
+                IProgress<Tuple<string, int>> updates = new Progress<Tuple<string, int>>(item => { status.Text = item.Item1; progress.Value = Math.Max(0, Math.Min(100, item.Item2)); });
                 UpdateResult result = await Task.Run(delegate {
                     // This waits up to 5 s for the earlier process. GetProcessById throws
                     // ArgumentException when that process no longer runs, so that case is ignored.
