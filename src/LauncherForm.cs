@@ -7,6 +7,7 @@
  * which gates the play button and the game launch.
  */
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Drawing2D;
@@ -105,7 +106,7 @@ namespace RenreTra {
                 e.Graphics.FillRectangle(accentColor, 298, 94, 84, 2); }
         }
 
-        private Uri ReadSite() { return Updater.Site("https://game-site.example/"); }
+        private Uri ReadSite() { return Updater.Site(ConfigurationManager.AppSettings["site"] ?? Updater.DefaultSite); }
 
         protected override void Dispose(bool disposing) { if (disposing && painting != null) painting.Dispose(); base.Dispose(disposing); }
 
