@@ -42,6 +42,9 @@ namespace RenreTra.Tests {
             Assert.Equal("Site indisponível. Conecte-se ao Dorlemex e tente novamente.", Status(form)); Assert.False(Button(form, "Jogar").Enabled);
             Serve(release, 1); Button(form, "Verificar atualização").PerformClick(); Until(() => Button(form, "Verificar atualização").Enabled);
             Button(form, "Jogar").PerformClick();
+            AssertGameStarted(form);
+        }
+        static void AssertGameStarted(LauncherForm form) {
             Until(() => File.Exists(Started) && new FileInfo(Started).Length > 0);
             Assert.Equal("--files-verified", File.ReadAllText(Started)); Assert.True(form.IsDisposed);
         }
@@ -56,8 +59,7 @@ namespace RenreTra.Tests {
             }
             using (Process earlier = Process.Start("sleep", "1")) {
                 LauncherForm form = Show(earlier.Id);
-                Until(() => File.Exists(Started) && new FileInfo(Started).Length > 0);
-                Assert.Equal("--files-verified", File.ReadAllText(Started)); Assert.True(form.IsDisposed);
+                AssertGameStarted(form);
             }
         }
 

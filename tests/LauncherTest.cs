@@ -59,10 +59,11 @@ namespace RenreTra.Tests {
         protected static void Stop(Process site) { if (!site.HasExited) { site.Kill(); site.WaitForExit(); } }
 
         /// <summary>
-        /// Runs an update pass as LauncherForm does, collecting the status texts it reports.
+        /// Runs an update pass as LauncherForm does, collecting the status texts it reports; key
+        /// stands in for the embedded public key.
         /// </summary>
-        private protected static UpdateResult Run(string root, List<string> reports = null) {
-            return new Updater(root, Updater.ReadPublicKey()).Run(Updater.Site(ConfigurationManager.AppSettings["site"]), (text, percent) => { if (reports != null) reports.Add(text); });
+        private protected static UpdateResult Run(string root, List<string> reports = null, string key = null) {
+            return new Updater(root, key ?? Updater.ReadPublicKey()).Run(Updater.Site(ConfigurationManager.AppSettings["site"]), (text, percent) => { if (reports != null) reports.Add(text); });
         }
         protected static string Snapshot(string folder) {
             return string.Join("\n", Directory.GetFileSystemEntries(folder, "*", SearchOption.AllDirectories).OrderBy(entry => entry, StringComparer.Ordinal).Select(entry => entry.Substring(folder.Length) + (File.Exists(entry) ? " " + Convert.ToBase64String(File.ReadAllBytes(entry)) : "")));

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -49,7 +48,7 @@ namespace RenreTra.Tests {
         public void RefusedUpdatesLeaveTheFolderAsItWas() {
             string release = ReleaseFolder(), root = Folder(), fresh = Folder();
             Process site = Serve(release, 2); Run(root); string installed = Snapshot(root);
-            Assert.Equal("A assinatura da atualização do Dorlemex não confere.", Assert.Throws<InvalidDataException>(() => new Updater(fresh, new RSACryptoServiceProvider(2048).ToXmlString(false)).Run(Updater.Site(ConfigurationManager.AppSettings["site"]), delegate { })).Message);
+            Assert.Equal("A assinatura da atualização do Dorlemex não confere.", Assert.Throws<InvalidDataException>(() => Run(fresh, key: new RSACryptoServiceProvider(2048).ToXmlString(false))).Message);
             Assert.Equal(new[] { Path.Combine(fresh, ".dorlemex-update.lock") }, Directory.GetFileSystemEntries(fresh));
             // Run takes the lock with FileShare.None, so even a holder that shares it keeps Run out.
             using (new FileStream(Path.Combine(root, ".dorlemex-update.lock"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) Assert.Throws<IOException>(() => Run(root));
