@@ -286,7 +286,7 @@ namespace RenreTra {
                 byte[] localBytes=File.Exists(cache) ? File.ReadAllBytes(cache) : null; Release localRelease=localBytes==null ? null : VerifyManifest(localBytes);
                 Uri feed=Feed(site); report("Consultando o site do Dorlemex...", 0);
                 byte[] bytes;
-                try { using (MemoryStream release=new MemoryStream()) { Fetch(new Uri(feed, "release.json"), release, 32768, null); bytes=release.ToArray(); } }
+                try { using (MemoryStream release=new MemoryStream()) { Fetch(new Uri(feed, "release.json"), release, ManifestSize, null); bytes=release.ToArray(); } }
                 catch (WebException) {
                     // Offline fallback: allowed only when a verified cache exists and every listed
                     // file on disk still matches it.
