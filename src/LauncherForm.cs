@@ -97,7 +97,7 @@ namespace RenreTra {
             e.Graphics.DrawImage(painting, area, new Rectangle(0, y, painting.Width, h), GraphicsUnit.Pixel);
             // At 90 degrees the fade runs from transparent at the top to the opaque form
             // background at the bottom, blending the painting into the controls below.
-            using (LinearGradientBrush fade = new LinearGradientBrush(area, Color.FromArgb(0, 22, 21, 25), BackColor, 90))
+            using (LinearGradientBrush fade = new LinearGradientBrush(area, Color.FromArgb(0, BackColor), BackColor, 90))
                 e.Graphics.FillRectangle(fade, area);
             using (Font title = new Font("Georgia", 37, FontStyle.Bold, GraphicsUnit.Pixel))
             using (SolidBrush titleColor = new SolidBrush(ForeColor))
