@@ -360,9 +360,9 @@ namespace RenreTra {
             // Restricts outgoing HTTPS to TLS 1.2.
             ServicePointManager.SecurityProtocol=SecurityProtocolType.Tls12;
             Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
-            // Passes a positive revision when the arguments are exactly "--from-client" and a
+            // Passes a positive process id when the arguments are exactly "--from-client" and a
             // positive integer; otherwise it passes 0.
-            Application.Run(new LauncherForm(args.Length==2 && args[0]=="--from-client" && int.TryParse(args[1], out int restore) && restore>0 ? restore : 0));
+            Application.Run(new LauncherForm(args.Length==2 && args[0]=="--from-client" && int.TryParse(args[1], out int startingClientId) && startingClientId>0 ? startingClientId : 0));
         }
     }
 }
