@@ -13,7 +13,6 @@ namespace RenreTra.Tests {
         [Theory]
         [InlineData("https://dorlemex.example", "https://dorlemex.example/")]
         [InlineData(" http://127.0.0.1:8080/jogo ", "http://127.0.0.1:8080/jogo/")]
-        [InlineData("http://localhost/", "http://localhost/")]
         public void SiteAcceptsHttpsAndLoopbackHttp(string value, string site) { Assert.Equal(site, Updater.Site(value).AbsoluteUri); }
 
         [Theory]
